@@ -186,7 +186,7 @@ namespace Solredex.CC.ChatWindow
 			rtf_EditText.SetMenuItem(2);
 
 			MemoryStream memoryStream = new MemoryStream();
-			Resources.Logo.Save(memoryStream);
+			AppResource.Properties.Resources.Logo.Save(memoryStream);
 			ImageConvert.SetWindowIcon(this, memoryStream);
 
 			m_FontControl = new FontControl(rtf_EditText);
@@ -207,7 +207,7 @@ namespace Solredex.CC.ChatWindow
 			if (AppStaticData.UnreadMessageList.Count == 0) 
             {
 				AppStaticData.NotifyIconFlicker_Timer.Stop();
-				AppStaticData.NotifyIcon.Icon = Resources.Logo;
+				AppStaticData.NotifyIcon.Icon = AppResource.Properties.Resources.Logo;
 			}
 
 			thisAccount.AvatarFlicker = false;
@@ -330,18 +330,18 @@ namespace Solredex.CC.ChatWindow
 					mRequest.Encode = Encoding.Unicode;
 
                     /* 字体样式 */
-					FontStyle fontStyle = FontStyle.Regular;
+					FontStyle fontStyle = System.Drawing.FontStyle.Regular;
 
 					if (this.rtf_EditText.FontWeight == FontWeights.Bold) {
-						fontStyle |= FontStyle.Bold;
+						fontStyle |= System.Drawing.FontStyle.Bold;
 					}
 
 					if (this.rtf_EditText.FontStyle == FontStyles.Italic) {
-						fontStyle |= FontStyle.Italic;
+						fontStyle |= System.Drawing.FontStyle.Italic;
 					}
 
 					if (m_FontControl.isUnderscore) {
-						fontStyle |= FontStyle.Underline;
+						fontStyle |= System.Drawing.FontStyle.Underline;
 					}
 
 					mRequest.FontStyle = new Font(rtf_EditText.FontFamily.Source, (float)rtf_EditText.FontSize, fontStyle, GraphicsUnit.Point);
@@ -801,7 +801,7 @@ namespace Solredex.CC.ChatWindow
 						FontWeight = iMRequest.FontStyle.Bold ? (FontWeight)TypeDescriptor.GetConverter(typeof(System.Windows.FontWeight)).ConvertFromString("Bold") : (FontWeight)TypeDescriptor.GetConverter(typeof(System.Windows.FontWeight)).ConvertFromString("Normal"),
 						FontStyle = iMRequest.FontStyle.Italic ? FontStyles.Italic : FontStyles.Normal,
 						TextDecorations = iMRequest.FontStyle.Underline ? TextDecorations.Underline : null,
-						Text = iMRequest.Encode.GetString(iMRequest.Message),
+						Text = new System.Windows.Forms.RichTextBox() { Rtf = iMRequest.Encode.GetString(iMRequest.Message) }.Text,
 						TextWrapping=TextWrapping.Wrap
 					};
 					ChatWindowHelper.RtbDocumentBlocksAdd(ric_meslist, text);

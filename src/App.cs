@@ -52,7 +52,11 @@ namespace Solredex.CC.ChatWindow
 				Visible = true,
 				ContextMenu = new System.Windows.Forms.ContextMenu(new[] { new System.Windows.Forms.MenuItem("退出", (sender, e) => app.Shutdown()) })
 			};
-			AppStaticData.NotifyIcon.Click += (sender, e) => OpenChatWindow();
+			AppStaticData.NotifyIcon.MouseClick += (sender, e) => {
+				if (e.Button == System.Windows.Forms.MouseButtons.Left) {
+					OpenChatWindow();
+				}
+			};
 			AppStaticData.NotifyIconFlicker_Timer = new System.Windows.Forms.Timer() { Interval = 500 };
 			AppStaticData.NotifyIconFlicker_Timer.Tick += (sender, e) => {
 				AppStaticData.NotifyIcon.Icon = AppStaticData.NotifyIcon.Icon == null ? AppResource.Properties.Resources.Logo : null;

@@ -41,21 +41,24 @@ namespace CSharpWin
 
 		public void CancelReceive(string md5, IPEndPoint remoteIP)
 		{
-			ReceiveFileManager receiveFileManager = Remove(md5);
-			if (receiveFileManager != null) {
-				receiveFileManager.Close();
-			}
+			Remove(md5);
 			Send(remoteIP, Command.Cancel, md5);
 		}
 
+		/// <summary>
+		/// 停止接收该文件并关闭它
+		/// </summary>
 		private ReceiveFileManager Remove(string md5)
 		{
+			ReceiveFileManager receiveFileManager;
 			lock (receiveFiles) {
-				ReceiveFileManager receiveFileManager;
 				receiveFiles.TryGetValue(md5, out receiveFileManager);
 				receiveFiles.Remove(md5);
-				return receiveFileManager;
 			}
+			if (receiveFileManager != null) {
+				receiveFileManager.Close();
+			}
+			return receiveFileManager;
 		}
 
 		internal override void Handle(Command command, string md5, BinaryReader reader, IPEndPoint from)
@@ -73,11 +76,7 @@ namespace CSharpWin
 					ReceiveData(md5, offset, data, from);
 					break;
 				case Command.Cancel:
-					ReceiveFileManager receiveFileManager = Remove(md5);
-					if (receiveFileManager != null) {
-						receiveFileManager.Close();
-					}
-					FileReceiveCancel?.Invoke(this, new FileReceiveEventArgs(receiveFileManager, md5));
+					FileReceiveCancel?.Invoke(this, new FileReceiveEventArgs(Remove(md5), md5));
 					break;
 			}
 		}

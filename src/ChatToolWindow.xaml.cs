@@ -837,7 +837,7 @@ namespace Solredex.CC.ChatWindow
 		private void bnt_Jump_Click(object sender, RoutedEventArgs e)
 		{
 			int _Gotopage = DigitalConvert.ToInt(textBox_goto.Text.Trim(), 0);
-			if (_Gotopage < 0)
+			if (_Gotopage < 1)
 				return;
 			if (_Gotopage - 1 > this.totalPage - 1)
 				return;
@@ -898,7 +898,7 @@ namespace Solredex.CC.ChatWindow
 		{
 			try {
 				/*释放资源申明*/
-				foreach (FrameworkElement item in spanel_filelist.Children) {
+				foreach (FrameworkElement item in spanel_filelist.Children.Cast<FrameworkElement>().ToList()) {	// 取消时会从列表中移除，所以遍历副本
 					if (item is FileInfoControl) {
 						FileInfoControl fileInfoControl = (FileInfoControl)item;
 						//发送取消请求
@@ -992,6 +992,7 @@ namespace Solredex.CC.ChatWindow
                         udpSendFile.SendFile(sendFileManager, SystemIcons.Application.ToBitmap());
                         sendFileManagerList.Remove(sendFileManager);
                     } catch {
+                        CloseFileList(fileTransferModel.ID, "发送文件失败");
                     }
                 }
             }
@@ -1047,6 +1048,8 @@ namespace Solredex.CC.ChatWindow
 				}
 
 				this.WindowState = WindowState.Normal;
+				if (timer_Action != null && timer_Action.Enabled)	// 正在抖动，不再另起计时器
+					return;
 				timer_Action = new Timer();
 				timer_Action.Interval = 50;
 				timer_Action.Elapsed += new ElapsedEventHandler(timer_Action_Elapsed);
@@ -1072,17 +1075,19 @@ namespace Solredex.CC.ChatWindow
 		}
 
 		delegate void DELEGATE_SHADOW();
+		int shakeX, shakeY;	// 窗口偏离原位的距离
 		private void WindowShadowAction()
 		{
-			int leftValue = DigitalConvert.ToInt(this.Left, 0);
-			int topValue = DigitalConvert.ToInt(this.Top, 0);
+			int leftValue = DigitalConvert.ToInt(this.Left, 0) - shakeX;
+			int topValue = DigitalConvert.ToInt(this.Top, 0) - shakeY;
 
+			// 一次偏离，下一次回到原位，抖动次数为偶数，最后停在原位
 			Random random = new Random();
-			this.Left = leftValue + random.Next(20);
-			this.Top = topValue + random.Next(20);
-
-			this.Left = leftValue;
-			this.Top = topValue;
+			bool atRest = shakeX == 0 && shakeY == 0;
+			shakeX = atRest ? random.Next(20) : 0;
+			shakeY = atRest ? random.Next(20) : 0;
+			this.Left = leftValue + shakeX;
+			this.Top = topValue + shakeY;
 		}
 
         #endregion

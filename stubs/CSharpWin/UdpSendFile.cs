@@ -41,6 +41,7 @@ namespace CSharpWin
 
 		public void SendFile(SendFileManager sendFileManager, Image image)
 		{
+			File.OpenRead(sendFileManager.FileName).Dispose();	// 文件被占用或已删除时在此抛出，由调用方提示
 			sendFileManager.Remote = RemoteEP;
 			lock (sendFiles) {
 				sendFiles[sendFileManager.MD5] = sendFileManager;

@@ -232,7 +232,7 @@ namespace Solredex.CC.ChatWindow
 				control.bnt_Saveto.Visibility = Visibility.Visible;
 				control.bnt_Saveto.Click += new RoutedEventHandler(bnt_Saveto_Click);
 				control.bnt_Saveto.Tag = e;
-				control.bnt_Canceled.Click += new RoutedEventHandler(bnt2_Canceled_Click);
+				control.bnt_Canceled.Click += new RoutedEventHandler(bnt_RefuseReceive_Click);
 				control.bnt_Canceled.Tag = e;
 
 				spanel_filelist.Children.Add(control);
@@ -241,7 +241,7 @@ namespace Solredex.CC.ChatWindow
 			}));
 		}
 		
-		private void bnt0_Save_Click(object sender, EventArgs e)
+		private void fileTransfersItem_Save_Click(object sender, EventArgs e)
 		{
 			FileTransfersItem s = sender as FileTransfersItem;
 			RequestSendFileEventArgs lum = s.Tag as RequestSendFileEventArgs;
@@ -465,7 +465,7 @@ namespace Solredex.CC.ChatWindow
                 System.Diagnostics.Debug.WriteLine (ei.Message);
 			}
 		}
-		public void bnt2_Canceled_Click(object sender, EventArgs e)
+		public void bnt_RefuseReceive_Click(object sender, EventArgs e)
 		{
 			Button s = (Button)sender;
 			RequestSendFileEventArgs rs = s.Tag as RequestSendFileEventArgs;
@@ -475,7 +475,7 @@ namespace Solredex.CC.ChatWindow
 
 			CloseFileList(rs.TraFransfersFileStart.MD5, "拒绝接收文件");
 		}
-		public void bnt5_Canceled_Click(object sender, EventArgs e)
+		public void bnt_CancelReceive_Click(object sender, EventArgs e)
 		{
 			Button s = (Button)sender;
 			RequestSendFileEventArgs rs = s.Tag as RequestSendFileEventArgs;
@@ -606,8 +606,8 @@ namespace Solredex.CC.ChatWindow
 								fileInfoControl.bnt_Canceled.Content = "取消";
 								fileInfoControl.bnt_Save.IsEnabled = false;
 								fileInfoControl.bnt_Saveto.IsEnabled = false;
-								fileInfoControl.bnt_Canceled.Click -= bnt2_Canceled_Click;
-								fileInfoControl.bnt_Canceled.Click += bnt5_Canceled_Click;
+								fileInfoControl.bnt_Canceled.Click -= bnt_RefuseReceive_Click;
+								fileInfoControl.bnt_Canceled.Click += bnt_CancelReceive_Click;
 
 								break;
 							}
@@ -647,8 +647,8 @@ namespace Solredex.CC.ChatWindow
 										fileInfoControl.bnt_Canceled.Content = "取消";
 										fileInfoControl.bnt_Save.IsEnabled = false;
 										fileInfoControl.bnt_Saveto.IsEnabled = false;
-										fileInfoControl.bnt_Canceled.Click -= bnt2_Canceled_Click;
-										fileInfoControl.bnt_Canceled.Click += bnt5_Canceled_Click;
+										fileInfoControl.bnt_Canceled.Click -= bnt_RefuseReceive_Click;
+										fileInfoControl.bnt_Canceled.Click += bnt_CancelReceive_Click;
 
 										break;
 									}

@@ -1,4 +1,4 @@
-// 代替 CSharpWin 的文件传输列表控件：只有聊天窗口未用到的代码（bnt0_Save_Click、CloseFileList(FileTransfersItem, …)）所引用的成员，仅供编译。
+// 代替 CSharpWin 的文件传输列表控件：只有聊天窗口未用到的代码（fileTransfersItem_Save_Click、CloseFileList(FileTransfersItem, …)）所引用的成员，仅供编译。
 using System.Net;
 
 namespace CSharpWin

@@ -1048,35 +1048,35 @@ namespace Solredex.CC.ChatWindow
 				}
 
 				this.WindowState = WindowState.Normal;
-				if (timer_Action != null && timer_Action.Enabled)	// 正在抖动，不再另起计时器
+				if (timer_Shake != null && timer_Shake.Enabled)	// 正在抖动，不再另起计时器
 					return;
-				timer_Action = new Timer();
-				timer_Action.Interval = 50;
-				timer_Action.Elapsed += new ElapsedEventHandler(timer_Action_Elapsed);
-				timer_Action.Start();
+				timer_Shake = new Timer();
+				timer_Shake.Interval = 50;
+				timer_Shake.Elapsed += new ElapsedEventHandler(timer_Shake_Elapsed);
+				timer_Shake.Start();
 			} catch (Exception ei) {
                 System.Diagnostics.Debug.WriteLine (ei.Message);
 			}
 		}
 
-		Timer timer_Action;
-		int ShadowCounter = 0;
+		Timer timer_Shake;
+		int ShakeCounter = 0;
 
-		private void timer_Action_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
+		private void timer_Shake_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
 		{
-			if (ShadowCounter <= 5){
-				Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new DELEGATE_SHADOW(this.WindowShadowAction));
-               	ShadowCounter = ShadowCounter + 1;
+			if (ShakeCounter <= 5){
+				Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new ShakeActionHandler(this.WindowShakeAction));
+               	ShakeCounter = ShakeCounter + 1;
 			} else {
-				ShadowCounter = 0;
-				timer_Action.Stop();
-				timer_Action.Dispose();
+				ShakeCounter = 0;
+				timer_Shake.Stop();
+				timer_Shake.Dispose();
 			}
 		}
 
-		delegate void DELEGATE_SHADOW();
+		delegate void ShakeActionHandler();
 		int shakeX, shakeY;	// 窗口偏离原位的距离
-		private void WindowShadowAction()
+		private void WindowShakeAction()
 		{
 			int leftValue = DigitalConvert.ToInt(this.Left, 0) - shakeX;
 			int topValue = DigitalConvert.ToInt(this.Top, 0) - shakeY;

@@ -83,14 +83,14 @@ namespace Solredex.CC.ChatWindow
 
 					using (MemoryStream stream = new MemoryStream()) {
 						//  聊天 对话框 窗口
-						Paragraph paragraph2 = new Paragraph(new Run() {
+						Paragraph titleParagraph = new Paragraph(new Run() {
 							FontSize = 12,
 							FontStyle = FontStyles.Normal,
 							FontFamily = new System.Windows.Media.FontFamily("宋体"),
                             Foreground = System.Windows.Media.Brushes.DarkGoldenrod,            // 接收者对话内容窗口
 							Text = (this.DataContext as AccountInfoModel).RealName + " " + value.SendDateTime.ToString("yyyy-MM-dd HH:mm:ss")
 						});
-						rtf_ShowText.Document.Blocks.Add(paragraph2);
+						rtf_ShowText.Document.Blocks.Add(titleParagraph);
 						rtf_ShowText.Document.Blocks.Add(new Paragraph());
 
 						using (StreamWriter writer = new StreamWriter(stream)) {
@@ -244,14 +244,14 @@ namespace Solredex.CC.ChatWindow
 		private void fileTransfersItem_Save_Click(object sender, EventArgs e)
 		{
 			FileTransfersItem s = sender as FileTransfersItem;
-			RequestSendFileEventArgs lum = s.Tag as RequestSendFileEventArgs;
-			lum.Path = System.Environment.CurrentDirectory;
-			InserChatMessage(string.Format("{0} {1}", "同意接收文件", lum.TraFransfersFileStart.FileName));
-			ControlTag tag = new ControlTag(lum.TraFransfersFileStart.MD5, lum.TraFransfersFileStart.FileName, lum.RemoteIP);
+			RequestSendFileEventArgs rs = s.Tag as RequestSendFileEventArgs;
+			rs.Path = System.Environment.CurrentDirectory;
+			InserChatMessage(string.Format("{0} {1}", "同意接收文件", rs.TraFransfersFileStart.FileName));
+			ControlTag tag = new ControlTag(rs.TraFransfersFileStart.MD5, rs.TraFransfersFileStart.FileName, rs.RemoteIP);
 			s.Tag = tag;
 			s.Style = FileTransfersItemStyle.View;
 			s.Start();
-			udpReceiveFile.AcceptReceive(lum);
+			udpReceiveFile.AcceptReceive(rs);
 		}
 
 		#endregion
@@ -284,27 +284,27 @@ namespace Solredex.CC.ChatWindow
 				return;
 			}
 			using (MemoryStream stream = new MemoryStream()) {
-				string reatString = string.Empty;
+				string rtfString = string.Empty;
 				//中间数据流
 				range.Save(stream, DataFormats.Rtf);
 				stream.Seek(0, SeekOrigin.Begin);
 				StreamReader reader = new StreamReader(stream);
-				reatString = reader.ReadToEnd();
+				rtfString = reader.ReadToEnd();
 
 				//  聊天 对话框 窗口
-				Paragraph paragraph2 = new Paragraph(new Run() {
+				Paragraph titleParagraph = new Paragraph(new Run() {
 					FontSize = 12,
 					FontStyle = FontStyles.Normal,
 					FontFamily = new System.Windows.Media.FontFamily("宋体"),
 					Foreground = System.Windows.Media.Brushes.Blue,
 					Text = AppStaticData.CurrentUserInfo.RealName + " " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")
 				});
-				rtf_ShowText.Document.Blocks.Add(paragraph2);
+				rtf_ShowText.Document.Blocks.Add(titleParagraph);
 				rtf_ShowText.Document.Blocks.Add(new Paragraph());
 
 				using (MemoryStream _stream = new MemoryStream()) {
 					using (StreamWriter writer = new StreamWriter(_stream)) {
-						writer.Write(reatString);
+						writer.Write(rtfString);
 						writer.Flush();
 						_stream.Seek(0, SeekOrigin.Begin);
 
@@ -350,7 +350,7 @@ namespace Solredex.CC.ChatWindow
 						((SolidColorBrush)this.rtf_EditText.Foreground).Color.G,
 						((SolidColorBrush)this.rtf_EditText.Foreground).Color.B);
 
-                    mRequest.Message = mRequest.Encode.GetBytes(reatString);    // 将消息内容赋值给 接口请求  Message
+                    mRequest.Message = mRequest.Encode.GetBytes(rtfString);    // 将消息内容赋值给 接口请求  Message
 
 					using (MemoryStream send = new MemoryStream()) {
 						mRequest.Serialize(send);
@@ -496,8 +496,8 @@ namespace Solredex.CC.ChatWindow
 		private void Window_DragOver(object sender, DragEventArgs e)
 		{
 			try {
-				var a = (string[])e.Data.GetData(DataFormats.FileDrop);
-				ShowFileTransmissionControl(a.ToList());
+				var files = (string[])e.Data.GetData(DataFormats.FileDrop);
+				ShowFileTransmissionControl(files.ToList());
 			} catch (Exception ei) {
                 System.Diagnostics.Debug.WriteLine (ei.Message);
 			}
@@ -627,15 +627,15 @@ namespace Solredex.CC.ChatWindow
 			try {
 				Button s = (Button)sender;
 				RequestSendFileEventArgs rs = s.Tag as RequestSendFileEventArgs;
-				using (System.Windows.Forms.SaveFileDialog xx = new System.Windows.Forms.SaveFileDialog()) {
-					FileInfo t = new FileInfo(rs.TraFransfersFileStart.FileName);
-					xx.AddExtension = true;
-					xx.OverwritePrompt = true;
-					xx.Title = "另存为";
-					xx.Filter = string.Format("{0}文件|*{0}", t.Extension);
-					xx.FileName = t.Name;
-					if (xx.ShowDialog() == System.Windows.Forms.DialogResult.OK) {
-						rs.Path = new FileInfo(xx.FileName).DirectoryName;
+				using (System.Windows.Forms.SaveFileDialog saveFileDialog = new System.Windows.Forms.SaveFileDialog()) {
+					FileInfo fileInfo = new FileInfo(rs.TraFransfersFileStart.FileName);
+					saveFileDialog.AddExtension = true;
+					saveFileDialog.OverwritePrompt = true;
+					saveFileDialog.Title = "另存为";
+					saveFileDialog.Filter = string.Format("{0}文件|*{0}", fileInfo.Extension);
+					saveFileDialog.FileName = fileInfo.Name;
+					if (saveFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK) {
+						rs.Path = new FileInfo(saveFileDialog.FileName).DirectoryName;
 
 						//将请求加工为回执
 						try {
@@ -774,8 +774,8 @@ namespace Solredex.CC.ChatWindow
                
 			ric_meslist.Document.Blocks.Clear();
                
-			foreach (var itms in msgCountList) {
-				using (MemoryStream _send = new MemoryStream(itms.Message)) {
+			foreach (var msg in msgCountList) {
+				using (MemoryStream _send = new MemoryStream(msg.Message)) {
 					IMRequest iMRequest = new IMRequest(0, 0, 0);
 					iMRequest.Deserialize(_send);
 					string realName;
@@ -836,13 +836,13 @@ namespace Solredex.CC.ChatWindow
 
 		private void bnt_Jump_Click(object sender, RoutedEventArgs e)
 		{
-			int _Gotopage = DigitalConvert.ToInt(textBox_goto.Text.Trim(), 0);
-			if (_Gotopage < 1)
+			int gotoPage = DigitalConvert.ToInt(textBox_goto.Text.Trim(), 0);
+			if (gotoPage < 1)
 				return;
-			if (_Gotopage - 1 > this.totalPage - 1)
+			if (gotoPage - 1 > this.totalPage - 1)
 				return;
 
-			this.currentPage = (this.totalPage - _Gotopage);
+			this.currentPage = (this.totalPage - gotoPage);
 			PageCalculate();
 		}
 		// 回话记录查询

@@ -555,7 +555,7 @@ namespace Solredex.CC.ChatWindow
 
 						using (MemoryStream send = new MemoryStream()) {
 							mRequest.Serialize(send);
-							AppStaticData.AddSendList(new SendInfoModel() { ID = (uint)thisSequence, Sendbuffer = send.ToArray(), Size = (int)send.Length, SendIp = recivemodel.IpAddress });
+							AppStaticData.AddSendList(new SendInfoModel() { ID = thisSequence, Sendbuffer = send.ToArray(), Size = (int)send.Length, SendIp = recivemodel.IpAddress });
 						}
 					} catch (Exception) {
 					}
@@ -674,7 +674,7 @@ namespace Solredex.CC.ChatWindow
 				if (tabItem_mes.Visibility == Visibility.Collapsed) {
 					tabControl_mes.Width = 300;
 					grid_guanggao.Visibility = Visibility.Collapsed;
-					this.Width += 45.0 + 45;
+					this.Width += 90;
 				}
 
 				tabControl_mes.Visibility = Visibility.Visible;
@@ -714,7 +714,7 @@ namespace Solredex.CC.ChatWindow
 		private void bnt_MessageRecord_Click(object sender, RoutedEventArgs e)
 		{
 			if (tabItem_mes.Visibility == Visibility.Collapsed){
-				(tabControl_mes as TabControl).Width = 360;
+				tabControl_mes.Width = 360;
 
                	currentPage = 0;
                	PageCalculate();
@@ -798,7 +798,7 @@ namespace Solredex.CC.ChatWindow
 						FontSize = iMRequest.FontStyle.Size,
 						FontFamily = new System.Windows.Media.FontFamily(iMRequest.FontStyle.Name),
 						Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(iMRequest.FontColor.A, iMRequest.FontColor.R, iMRequest.FontColor.G, iMRequest.FontColor.B)),
-						FontWeight = iMRequest.FontStyle.Bold ? (FontWeight)TypeDescriptor.GetConverter(typeof(System.Windows.FontWeight)).ConvertFromString("Bold") : (FontWeight)TypeDescriptor.GetConverter(typeof(System.Windows.FontWeight)).ConvertFromString("Normal"),
+						FontWeight = iMRequest.FontStyle.Bold ? FontWeights.Bold : FontWeights.Normal,
 						FontStyle = iMRequest.FontStyle.Italic ? FontStyles.Italic : FontStyles.Normal,
 						TextDecorations = iMRequest.FontStyle.Underline ? TextDecorations.Underline : null,
 						Text = new System.Windows.Forms.RichTextBox() { Rtf = iMRequest.Encode.GetString(iMRequest.Message) }.Text,
@@ -864,7 +864,6 @@ namespace Solredex.CC.ChatWindow
 
 		private void bnt_Close_Click(object sender, RoutedEventArgs e)
 		{
-			AccountInfoModel s = this.DataContext as AccountInfoModel;
 			this.Close();
 		}
 
@@ -974,7 +973,7 @@ namespace Solredex.CC.ChatWindow
             mRequest.Message = P2PHelper.GetBinaryFormatData(fileTransferModel);        // 再序列化 文件类型
             using (MemoryStream send = new MemoryStream()) {
                 mRequest.Serialize(send);
-                AppStaticData.AddSendList(new SendInfoModel() { ID = (uint)thisSequence, Sendbuffer = send.ToArray(), Size = (int)send.Length, SendIp = ep });
+                AppStaticData.AddSendList(new SendInfoModel() { ID = thisSequence, Sendbuffer = send.ToArray(), Size = (int)send.Length, SendIp = ep });
             }
             
         }
@@ -984,7 +983,7 @@ namespace Solredex.CC.ChatWindow
             if (udpSendFile != null) {
                 //客户端接收端口
                 fileTransferModel.RemotePoint.Address = ep.Address;
-                udpSendFile.RemoteEP = (IPEndPoint)fileTransferModel.RemotePoint;
+                udpSendFile.RemoteEP = fileTransferModel.RemotePoint;
                 SendFileManager sendFileManager = sendFileManagerList.FirstOrDefault(m => m.MD5 == fileTransferModel.ID);
                 if (sendFileManager != null) {
                     try {
